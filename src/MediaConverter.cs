@@ -87,7 +87,7 @@ internal static class MediaConverter
                 still[output] = (uint[])pixels.Clone();
                 progress?.Report((output + 1, FrameCount));
             }
-            return new MediaResult(source.Width, source.Height, DurationMs: 3600, IsGif: false, still);
+            return new MediaResult(source.Width, source.Height, durationMs: 3600, animated: false, still);
         }
         catch (OutOfMemoryException)
         {
