@@ -13,7 +13,7 @@ public class MediaConverterTests
     public void AnimatedGifIsResampledOverItsDuration()
     {
         var reports = new List<(int Done, int Total)>();
-        var media = MediaConverter.Convert(Data("animated.gif"), new SyncProgress(reports.Add));
+        var media = MediaConverter.Convert(Data("animated.gif"), new SyncProgress<(int Done, int Total)>(reports.Add));
 
         // Delays 300, 100 and 100 ms end at 300, 400 and 500; output n samples n × 500 / 36 ms.
         Assert.True(media.Animated);
@@ -62,10 +62,10 @@ public class MediaConverterTests
             Assert.Equal(source.Order(), result.Order());
         }
     }
+}
 
-    /// <summary>Reports on the caller's thread, unlike Progress, so the last report is seen at once.</summary>
-    private sealed class SyncProgress(Action<(int Done, int Total)> report) : IProgress<(int Done, int Total)>
-    {
-        public void Report((int Done, int Total) value) => report(value);
-    }
+/// <summary>Reports on the caller's thread, unlike Progress, so the last report is seen at once.</summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }
