@@ -10,7 +10,6 @@ namespace Msu2GifWriter.Tests;
 /// </summary>
 internal sealed class BoardStandIn : IDisposable
 {
-    private const int AnimationPages = 3600;
     private const int FlashPageSize = 256;
     private const short PollIn = 1;
     private readonly int _master;
