@@ -40,14 +40,15 @@ public partial class App : System.Windows.Application
     {
         string? diagnosticPath = null;
 
-        // Writing the diagnostic file is best effort; the path stays null only when building it
-        // throws, and the message then omits the desktop hint.
+        // Writing the diagnostic file is best effort; the path is kept only once the file has been
+        // written, so a failed write omits the desktop hint from the message.
         try
         {
-            diagnosticPath = System.IO.Path.Combine(
+            string path = System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 "KU-1-启动错误.txt");
-            System.IO.File.WriteAllText(diagnosticPath, error.ToString());
+            System.IO.File.WriteAllText(path, error.ToString());
+            diagnosticPath = path;
         }
         catch
         {
