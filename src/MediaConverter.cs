@@ -59,16 +59,16 @@ internal static class MediaConverter
                     var sampleTime = (int)((long)output * duration / FrameCount);
                     // Picks the first frame whose end lies after the sample time, so time 100 with
                     // ends 100, 300, 600 selects frame 1.
-                    var source0 = Array.FindIndex(cumulative, value => value > sampleTime);
+                    var sourceFrame = Array.FindIndex(cumulative, value => value > sampleTime);
                     // Falls back to the last frame when no end time exceeds the sample time.
-                    if (source0 < 0) source0 = count - 1;
+                    if (sourceFrame < 0) sourceFrame = count - 1;
                     // Consecutive outputs often hit the same source frame, so it is decoded and
                     // scaled only once.
-                    if (source0 != cached)
+                    if (sourceFrame != cached)
                     {
-                        source.SelectActiveFrame(time!, source0);
+                        source.SelectActiveFrame(time!, sourceFrame);
                         cache = ScaleCover(ReadFrame(source), source.Width, source.Height);
-                        cached = source0;
+                        cached = sourceFrame;
                     }
                     // Each output gets its own copy so later edits to one frame cannot alter
                     // others.
