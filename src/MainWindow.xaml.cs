@@ -210,7 +210,7 @@ public partial class MainWindow : Window
             string mediaKind = media.Animated ? "GIF" : "单张图片";
             MediaDetails.Text = $"{System.IO.Path.GetFileName(dialog.FileName)}\n" +
                                  $"源尺寸 {media.SourceWidth}×{media.SourceHeight} · {mediaKind} · " +
-                                 $"输出36帧 / {921600:N0}字节";
+                                 $"输出36帧 / {MediaConverter.ImageBytes:N0}字节";
             PhaseText.Text = "转换完成，可以烧写";
             Progress.Value = 0;
         }

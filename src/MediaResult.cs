@@ -11,9 +11,9 @@ namespace Msu2GifWriter.Windows;
 /// </summary>
 internal sealed class MediaResult
 {
-    private const int FrameWidth = 160;
-    private const int FrameHeight = 80;
-    private const int FrameCount = 36;
+    private const int FrameWidth = MediaConverter.Width;
+    private const int FrameHeight = MediaConverter.Height;
+    private const int FrameCount = MediaConverter.FrameCount;
 
     public MediaResult(int sourceWidth, int sourceHeight, int durationMs, bool animated, uint[][] baseFrames)
     {

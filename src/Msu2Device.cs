@@ -10,7 +10,7 @@ internal sealed record ProbeInfo(string Port, string Firmware, int Width, int He
     /// <summary>
     /// An empty controller name is accepted for boards that report none.
     /// </summary>
-    public bool Supported => Width == 160 && Height == 80
+    public bool Supported => Width == MediaConverter.Width && Height == MediaConverter.Height
         && (Controller.Length == 0 || Controller.StartsWith("ST7735", StringComparison.OrdinalIgnoreCase));
     public string Summary => $"{Port} · WELDAZO-1 · {Width}×{Height} · " +
         (Controller.Length == 0 ? "控制器未标注（旧版兼容识别）" : Controller);
