@@ -33,7 +33,7 @@ internal static class MediaConverter
         if (Path.GetExtension(path).ToLowerInvariant() != ".gif") return ConvertWpfStatic(path, progress);
         try
         {
-            using var source = global::System.Drawing.Image.FromFile(path);
+            using var source = Image.FromFile(path);
             var dimensions = source.FrameDimensionsList;
             var time = dimensions.Length > 0 ? new FrameDimension(dimensions[0]) : null;
             // Without a frame dimension the image is treated as a single frame.
@@ -137,7 +137,7 @@ internal static class MediaConverter
         // Metadata queries throw on formats without that path, so any failure keeps the image as
         // it is.
         try { value = metadata.GetQuery("/app1/ifd/{ushort=274}"); } catch { return source; }
-        var orientation = value switch { ushort number => (int)number, uint number => (int)number, _ => 1 };
+        var orientation = value switch { ushort number => number, uint number => (int)number, _ => 1 };
         Transform? transform = orientation switch
         {
             3 => new RotateTransform(180), 6 => new RotateTransform(90), 8 => new RotateTransform(270), _ => null
@@ -146,7 +146,7 @@ internal static class MediaConverter
         var rotated = new TransformedBitmap(source, transform); rotated.Freeze(); return rotated;
     }
 
-    private static void ApplyExifOrientation(global::System.Drawing.Image image)
+    private static void ApplyExifOrientation(Image image)
     {
         // 0x0112 is the EXIF orientation tag.
         if (!image.PropertyIdList.Contains(0x0112)) return;
@@ -173,7 +173,7 @@ internal static class MediaConverter
     /// <summary>
     /// Default delay is 100 ms per frame when the GIF carries no delay data.
     /// </summary>
-    private static int[] ReadGifDelays(global::System.Drawing.Image image, int count)
+    private static int[] ReadGifDelays(Image image, int count)
     {
         var delays = Enumerable.Repeat(100, count).ToArray();
         if (!image.PropertyIdList.Contains(0x5100)) return delays;
@@ -195,7 +195,7 @@ internal static class MediaConverter
         return delays;
     }
 
-    private static uint[] ReadFrame(global::System.Drawing.Image image)
+    private static uint[] ReadFrame(Image image)
     {
         using var argb = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using (var graphics = Graphics.FromImage(argb))
