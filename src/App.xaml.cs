@@ -1,5 +1,4 @@
 using System.Windows;
-using Msu2GifWriter.Windows;
 
 namespace Msu2GifWriter.Windows;
 

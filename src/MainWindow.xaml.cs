@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Msu2GifWriter.Windows;
 
 namespace Msu2GifWriter.Windows;
 
